@@ -12,7 +12,7 @@ namespace Aurora {
 public sealed class InstallResult { public string root; public long version; public int files; public bool desktopShortcut; public string launcherSha256; }
 public sealed class InstallerEngine {
 public const string Feed = "http://203.0.113.10:8080/";
-public const string LauncherHash = "e0c6618f24cd6bbc37f7ef6d2b84b4f3b1fa4313266b8663e36fe5eae1c01049";
+public const string LauncherHash = "1ced070c32c97e6e92549ff9c910c6758991903cd2245e8df29bfbceab085f24";
 string root, feed, key; byte[] launcher; Action<Progress> report;
 public InstallerEngine(string root, string feed, string key, byte[] launcher, Action<Progress> report) { this.root = ValidateRoot(root); this.feed = feed; this.key = key; this.launcher = launcher; this.report = report; }
 /// <summary>
@@ -30,7 +30,7 @@ void Tell(string text, long done=0, long total=0, bool bytes=false) { if(report!
 /// it. A running launcher from this folder also aborts, and so does a process whose module path
 /// cannot be read.
 /// </summary>
-void GuardBootstrap() { string target=Path.Combine(root,"AuroraLauncher.exe"), cfg=Path.Combine(root,"AuroraLauncher.json"); if(PatchEngine.Digest(launcher)!=LauncherHash) throw new IOException("Installer launcher checksum mismatch."); if(File.Exists(target)) { string h=PatchEngine.Hash(target); if(h!=LauncherHash&&h!="0ac458cfc291a6e2ab888820d1ab4dbf20a7e49a656952f5801d6b0a28050538"&&h!="6a230f3b4d4c4f87d23026221ec97e1ed8924af185ac461834e866b81b2c4394"&&h!="4f9e4ce3004b9a8a8cd557ce303f131634f95560b495a9aa9abac833f0760845") throw new IOException("This folder has a different launcher. Use a new folder or the latest installer."); using(new FileStream(target,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) {} } if(File.Exists(cfg)&&Json.Read<Config>(File.ReadAllText(cfg)).feed!=feed) throw new IOException("This folder belongs to a different server. Choose a new folder."); foreach(Process p in Process.GetProcessesByName("AuroraLauncher")) using(p) { try { if(string.Equals(Path.GetDirectoryName(p.MainModule.FileName),root,StringComparison.OrdinalIgnoreCase)) throw new IOException("Close the launcher in this folder before installing."); } catch(System.ComponentModel.Win32Exception) { throw new IOException("Cannot check the running launcher. Close it and try again."); } } }
+void GuardBootstrap() { string target=Path.Combine(root,"AuroraLauncher.exe"), cfg=Path.Combine(root,"AuroraLauncher.json"); if(PatchEngine.Digest(launcher)!=LauncherHash) throw new IOException("Installer launcher checksum mismatch."); if(File.Exists(target)) { string h=PatchEngine.Hash(target); if(h!=LauncherHash&&h!="0ac458cfc291a6e2ab888820d1ab4dbf20a7e49a656952f5801d6b0a28050538"&&h!="6a230f3b4d4c4f87d23026221ec97e1ed8924af185ac461834e866b81b2c4394"&&h!="4f9e4ce3004b9a8a8cd557ce303f131634f95560b495a9aa9abac833f0760845") throw new IOException("This folder has a different launcher. Use a new folder or the latest installer."); using(new FileStream(target,FileMode.Open,FileAccess.ReadWrite,FileShare.None)) {} } if(File.Exists(cfg)&&Json.Read<LauncherConfig>(File.ReadAllText(cfg)).feed!=feed) throw new IOException("This folder belongs to a different server. Choose a new folder."); foreach(Process p in Process.GetProcessesByName("AuroraLauncher")) using(p) { try { if(string.Equals(Path.GetDirectoryName(p.MainModule.FileName),root,StringComparison.OrdinalIgnoreCase)) throw new IOException("Close the launcher in this folder before installing."); } catch(System.ComponentModel.Win32Exception) { throw new IOException("Cannot check the running launcher. Close it and try again."); } } }
 public InstallResult Install(CancellationToken token,bool desktop,string language,bool shortcuts=true) {
  // The lock file is held for the whole install, so a second installer on the same folder fails
  // here instead of interleaving writes.
@@ -47,7 +47,7 @@ public InstallResult Install(CancellationToken token,bool desktop,string languag
  if(!stable) throw new IOException("The server is publishing an update. Open this installer again in a moment.");
  // Checked again because the folder may have changed during the download.
  token.ThrowIfCancellationRequested(); GuardBootstrap(); Tell("finishing");
- Atomic(Path.Combine(root,"AuroraLauncher.exe"),launcher); Atomic(Path.Combine(root,"AuroraLauncher.json"),Encoding.UTF8.GetBytes(Json.Write(new Config{feed=feed})));
+ Atomic(Path.Combine(root,"AuroraLauncher.exe"),launcher); Atomic(Path.Combine(root,"AuroraLauncher.json"),Encoding.UTF8.GetBytes(Json.Write(new LauncherConfig{feed=feed})));
  // Existing user settings are kept, and the chosen language only applies to a fresh file.
  if(!File.Exists(Path.Combine(root,"GameSettings.ini"))) new GameSettings{language=language}.Save(root);
  bool shortcut=false; if(shortcuts&&desktop) { string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"AURORA SKY2"); Directory.CreateDirectory(folder); Shortcut(Path.Combine(folder,"AURORA SKY2.lnk")); Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"AURORA SKY2.lnk")); shortcut=true; }
@@ -64,6 +64,5 @@ static void Atomic(string path,byte[] bytes) { string tmp=path+".installer-new";
 void Shortcut(string path) {
 // An existing link is left untouched.
 if(File.Exists(path)) return; Type shell = Type.GetTypeFromProgID("WScript.Shell"); dynamic obj = Activator.CreateInstance(shell); dynamic lnk = obj.CreateShortcut(path); lnk.TargetPath = Path.Combine(root,"AuroraLauncher.exe"); lnk.WorkingDirectory = root; lnk.Description = "AURORA SKY2"; lnk.IconLocation = lnk.TargetPath + ",0"; lnk.Save(); Marshal.FinalReleaseComObject(lnk); Marshal.FinalReleaseComObject(obj); }
-sealed class Config { public string feed; }
 }
 }

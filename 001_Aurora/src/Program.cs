@@ -11,6 +11,7 @@ namespace Aurora {
     public sealed class ReleaseNotice{public int format=1;public long version;public string manifestSha256;}
     public sealed class VerifiedRelease{public Manifest manifest;public string digest;public bool smallProbe;}
     public sealed class Progress{public string text;public long done,total;public bool bytes;}
+    public sealed class LauncherConfig{public string feed;}
     public sealed class CachedFile{public long size,ticks;public string hash;}
     /// <summary>
     /// Cache keys compare case-insensitively, so paths differing only in letter case share one
