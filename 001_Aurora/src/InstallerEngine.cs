@@ -12,7 +12,7 @@ namespace Aurora {
 public sealed class InstallResult { public string root; public long version; public int files; public bool desktopShortcut; public string launcherSha256; }
 public sealed class InstallerEngine {
 public const string Feed = "http://203.0.113.10:8080/";
-public const string LauncherHash = "1ced070c32c97e6e92549ff9c910c6758991903cd2245e8df29bfbceab085f24";
+public const string LauncherHash = "68fe1d692e7e5c5819dacf0ad3bff77a5a5dce63adf84fd81b40179c7a968cfe";
 string root, feed, key; byte[] launcher; Action<Progress> report;
 public InstallerEngine(string root, string feed, string key, byte[] launcher, Action<Progress> report) { this.root = ValidateRoot(root); this.feed = feed; this.key = key; this.launcher = launcher; this.report = report; }
 /// <summary>
@@ -22,7 +22,10 @@ public InstallerEngine(string root, string feed, string key, byte[] launcher, Ac
 /// </summary>
 public static string ValidateRoot(string path) { string r=System.IO.Path.GetFullPath(path).TrimEnd(System.IO.Path.DirectorySeparatorChar); if(r.Length<4||r.StartsWith(@"\\")||r.Length>130) throw new IOException("Choose a local game folder, not a drive root or network share."); foreach(string sys in new[]{Environment.GetFolderPath(Environment.SpecialFolder.Windows),Environment.GetFolderPath(Environment.SpecialFolder.System),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)}) if(!string.IsNullOrEmpty(sys)&&(r.Equals(sys,StringComparison.OrdinalIgnoreCase)||r.StartsWith(sys.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))) throw new IOException("Choose a folder outside Windows and Program Files."); for(string p=r;p!=null;p=Path.GetDirectoryName(p)) if((Directory.Exists(p)||File.Exists(p))&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0) throw new IOException("The install folder cannot contain links."); return r; }
 static byte[] ReadResource(string name) { using(Stream s=typeof(InstallerEngine).Assembly.GetManifestResourceStream(name)) using(MemoryStream m=new MemoryStream()) { if(s==null) throw new IOException("Missing installer resource"); s.CopyTo(m); return m.ToArray(); } }
-public static InstallerEngine Production(string root, Action<Progress> report) { return new InstallerEngine(root, Feed, Encoding.UTF8.GetString(ReadResource("Aurora.PublicKey")), ReadResource("Aurora.Bootstrap"), report); }
+/// <summary>
+/// The environment variable AURORA_FEED, when set, points the installer at another feed than Feed.
+/// </summary>
+public static InstallerEngine Production(string root, Action<Progress> report) { return new InstallerEngine(root, Environment.GetEnvironmentVariable("AURORA_FEED") ?? Feed, Encoding.UTF8.GetString(ReadResource("Aurora.PublicKey")), ReadResource("Aurora.Bootstrap"), report); }
 void Tell(string text, long done=0, long total=0, bool bytes=false) { if(report!=null) report(new Progress{text=text,done=done,total=total,bytes=bytes}); }
 /// <summary>
 /// Refuses a folder whose existing launcher hash is not one of the listed values, or whose config

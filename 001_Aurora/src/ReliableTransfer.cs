@@ -71,7 +71,7 @@ namespace Aurora {
                     // failures (InvalidDataException) never retry.
                     bool again=(e is WebException&&Transient((WebException)e))||(e is IOException&&!(e is InvalidDataException)&&e.InnerException is SocketException);
                     if(trace!=null)trace(e,output.Length,attempt+1);
-                    WebException failed=e as WebException;if(failed!=null&&failed.Response!=null)failed.Response.Dispose();
+                    WebException failed=e as WebException;if(failed!=null&&failed.Response!=null)failed.Response.Close();
                     if(!again||attempt+1==Attempts)throw;
                     if(retry!=null)retry();
                     // Backoff is 500, 1000 and 2000 ms between the four attempts, and cancellation
