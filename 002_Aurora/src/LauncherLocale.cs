@@ -17,7 +17,7 @@ namespace Aurora {
         static readonly string[,] Engine={{"กำลังอ่านรายการแพตช์","progress_manifest"},{"ตรวจการอัปเดต","progress_checking"},{"ตรวจสอบไฟล์","progress_verifying"},{"download-phase","progress_download"},
             {"ดาวน์โหลด","progress_downloading"},{"ใช้ไฟล์ที่ดาวน์โหลดแล้ว","progress_cached"},{"retry:metadata","retry_metadata"},{"retry:content","retry_content"},{"retry:integrity","retry_integrity"},
             {"กำลังติดตั้งแพตช์","progress_installing"},{"ติดตั้ง","progress_install_file"},{"พร้อมเล่น","progress_ready"}};
-        static Dictionary<string,Dictionary<string,string>> tables;
+        static readonly Dictionary<string,Dictionary<string,string>> Tables=Read();
         readonly Dictionary<string,string> texts;
         public string Code { get; private set; }
         LauncherLocale(string code,Dictionary<string,string> texts){Code=code;this.texts=texts;}
@@ -26,8 +26,10 @@ namespace Aurora {
         /// </summary>
         public static LauncherLocale Load(string root,string code){
             string c=Array.IndexOf(Codes,code)<0?"TH":code;
-            lock(Codes) if(tables==null) using(Stream s=typeof(LauncherLocale).Assembly.GetManifestResourceStream("Aurora.LauncherLocales")) using(StreamReader r=new StreamReader(s)) tables=Json.Read<Dictionary<string,Dictionary<string,string>>>(r.ReadToEnd());
-            return new LauncherLocale(c,tables[c]);
+            return new LauncherLocale(c,Tables[c]);
+        }
+        static Dictionary<string,Dictionary<string,string>> Read(){
+            using(Stream s=typeof(LauncherLocale).Assembly.GetManifestResourceStream("Aurora.LauncherLocales")) using(StreamReader r=new StreamReader(s)) return Json.Read<Dictionary<string,Dictionary<string,string>>>(r.ReadToEnd());
         }
         /// <summary>
         /// Throws KeyNotFoundException for a key missing from the table.
