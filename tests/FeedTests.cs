@@ -16,8 +16,8 @@ public class FeedTests {
     static readonly string[] Files = { "TwelveSky2.exe", "game v1", "Data/map.bin", "map", "Data/sound.bin", "sound" };
     static readonly CancellationToken None = CancellationToken.None;
 
-    static string NewFolder() { string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root); return root; }
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    internal static string NewFolder() { string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root); return root; }
+    internal static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
 
     sealed class Feed : IDisposable {
         public readonly string Folder = NewFolder(), Url; readonly FeedServer server;

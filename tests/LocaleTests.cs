@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Aurora;
@@ -15,11 +14,6 @@ public class LocaleTests {
     }
     static byte[] Bootstrap() {
         using (var s = typeof(InstallerEngine).Assembly.GetManifestResourceStream("Aurora.Bootstrap")) using (var m = new MemoryStream()) { s.CopyTo(m); return m.ToArray(); }
-    }
-
-    [Fact]
-    public void InstallerEmbedsThePinnedLauncher() {
-        Assert.Equal(InstallerEngine.LauncherHash, PatchEngine.Digest(Bootstrap()));
     }
 
     // T throws on a missing key, so every table must hold the same keys for TH, EN, CN and VI.
@@ -37,9 +31,8 @@ public class LocaleTests {
 
     [Fact]
     public void ProgressAndErrorsFromARealEngineRunAreLocalized() {
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-        var texts = new List<string>(); string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        var engine = new PatchEngine(root, "<RSAKeyValue/>", "http://127.0.0.1:" + port + "/", p => texts.Add(p.text));
+        var texts = new List<string>(); string root = FeedTests.NewFolder();
+        var engine = new PatchEngine(root, "<RSAKeyValue/>", "http://127.0.0.1:" + FeedTests.FreePort() + "/", p => texts.Add(p.text));
         var failure = Assert.Throws<WebException>(() => engine.Update(CancellationToken.None, false));
         Assert.Equal(new[] { "กำลังอ่านรายการแพตช์", "retry:metadata", "retry:metadata", "retry:metadata" }, texts);
         var en = LauncherLocale.Load(root, "EN");

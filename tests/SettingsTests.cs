@@ -6,11 +6,9 @@ using Aurora;
 using Xunit;
 
 public class SettingsTests {
-    static string NewFolder() { string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root); return root; }
-
     [Fact]
     public void SaveThenLoadGivesBackEveryValueAndKeepsTheRestOfTheFile() {
-        string root = NewFolder(), ini = Path.Combine(root, "GameSettings.ini");
+        string root = FeedTests.NewFolder(), ini = Path.Combine(root, "GameSettings.ini");
         File.WriteAllText(ini, "; written by hand\r\n[display]\r\n RESOLUTION = 0\r\nmonitor=2\r\n[Other]\r\nkey=value\r\n");
         var saved = new GameSettings { resolution = 4, windowed = false, language = "VI", particle = 0, view = 3, shadow = 0, skill = 0, brightness = 7, ambient = 35, effects = 60, bgm = 0 };
         saved.Save(root);
@@ -23,7 +21,7 @@ public class SettingsTests {
 
     [Fact]
     public void OutOfRangeValuesAreClampedAndUnknownLanguagesLoadAsThai() {
-        string root = NewFolder();
+        string root = FeedTests.NewFolder();
         new GameSettings { resolution = 9, view = 0, brightness = 20, ambient = -5, effects = 300, particle = 4, language = "EN" }.Save(root);
         var s = GameSettings.Load(root);
         Assert.Equal(new[] { 4, 1, 9, 0, 100, 1 }, new[] { s.resolution, s.view, s.brightness, s.ambient, s.effects, s.particle });
@@ -38,14 +36,14 @@ public class SettingsTests {
 
     [Fact]
     public void SaveFailsWhenTheFileCannotBeWritten() {
-        string root = NewFolder(); Directory.CreateDirectory(Path.Combine(root, "GameSettings.ini"));
+        string root = FeedTests.NewFolder(); Directory.CreateDirectory(Path.Combine(root, "GameSettings.ini"));
         Assert.Equal("Cannot save game settings: Display/resolution", Assert.Throws<IOException>(() => new GameSettings().Save(root)).Message);
     }
 
     // 001.BIN (when at least 124 bytes), then .aurora/display.json, then GameSettings.ini overrides both.
     [Fact]
     public void LoadReadsTheBinaryThenDisplayJsonThenTheIni() {
-        string root = NewFolder(); Directory.CreateDirectory(Path.Combine(root, "G02_GINFO")); Directory.CreateDirectory(Path.Combine(root, ".aurora"));
+        string root = FeedTests.NewFolder(); Directory.CreateDirectory(Path.Combine(root, "G02_GINFO")); Directory.CreateDirectory(Path.Combine(root, ".aurora"));
         var bin = new byte[124];
         foreach (var v in new[] { Tuple.Create(0, 0), Tuple.Create(4, 3), Tuple.Create(8, 0), Tuple.Create(20, 0), Tuple.Create(36, 8), Tuple.Create(40, 10), Tuple.Create(44, 20), Tuple.Create(48, 0) }) BitConverter.GetBytes(v.Item2).CopyTo(bin, v.Item1);
         File.WriteAllBytes(Path.Combine(root, "G02_GINFO", "001.BIN"), bin);
@@ -60,7 +58,7 @@ public class SettingsTests {
 
     [Fact]
     public void LocaleOverrideReadsThePerLanguageFile() {
-        string root = NewFolder(), folder = Path.Combine(root, "G01_GFONT", "Locales"); Directory.CreateDirectory(folder);
+        string root = FeedTests.NewFolder(), folder = Path.Combine(root, "G01_GFONT", "Locales"); Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "settings.CN.ini"), "[settings]\r\ntitle=游戏设置\r\n", new UTF8Encoding(true));
         Assert.Equal("游戏设置", GameSettings.LocaleOverride(root, "CN", "title", "设置"));
         Assert.Equal("保存", GameSettings.LocaleOverride(root, "CN", "save", "保存"));
