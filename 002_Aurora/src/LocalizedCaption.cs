@@ -13,7 +13,7 @@ namespace Aurora {
     public sealed class LocalizedCaption : ContentControl {
         readonly TextBlock text = new TextBlock { TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         string caption = "", code = "TH"; FontFamily font = new FontFamily("Segoe UI"); bool bold, left;
-        public LocalizedCaption() { Content = text; Focusable = false; IsTabStop = false; IsHitTestVisible = false; }
+        public LocalizedCaption() { Content = text; Focusable = false; IsTabStop = false; IsHitTestVisible = false; VerticalContentAlignment = VerticalAlignment.Center; }
         public double MaximumFontSize { get; set; }
         public double MinimumFontSize { get; set; }
         public bool Bold { get { return bold; } set { bold = value; Fit(); } }
@@ -29,7 +29,6 @@ namespace Aurora {
             text.Text = caption; text.FontFamily = font; text.FontWeight = weight;
             text.TextAlignment = left ? TextAlignment.Left : TextAlignment.Center;
             HorizontalContentAlignment = left ? HorizontalAlignment.Left : HorizontalAlignment.Center;
-            VerticalContentAlignment = VerticalAlignment.Center;
             double size = MaximumFontSize;
             for (; size > MinimumFontSize; size--)
             {
