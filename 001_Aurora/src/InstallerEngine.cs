@@ -12,7 +12,7 @@ namespace Aurora {
 public sealed class InstallResult { public string root; public long version; public int files; public bool desktopShortcut; public string launcherSha256; }
 public sealed class InstallerEngine {
 public const string Feed = "http://203.0.113.10:8080/";
-public const string LauncherHash = "f2df6b8bfe5fa3098e10336c6e6c869791090fdd8dfcb7f2baa539260bfd4ac6";
+public const string LauncherHash = "54cd751870f1bc82f60c192cf9ea5769a81a29fd7e2d12299b958b59746430f0";
 string root, feed, key; byte[] launcher; Action<Progress> report;
 public InstallerEngine(string root, string feed, string key, byte[] launcher, Action<Progress> report) { this.root = ValidateRoot(root); this.feed = feed; this.key = key; this.launcher = launcher; this.report = report; }
 /// <summary>

@@ -69,7 +69,8 @@ namespace Aurora
             repair.IsEnabled = false;
             cancel.Visibility = Visibility.Visible;
             // Linked to the window lifetime so closing the launcher cancels the update as well as
-            // the cancel button.
+            // the cancel button. The previous run has ended, so its source is disposed first.
+            if (cts != null) cts.Dispose();
             cts = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             progress.Value = 0;
             progress.IsIndeterminate = false;

@@ -154,7 +154,7 @@ namespace Aurora {
             save=Button("","#982F35");save.IsDefault=true;actions.Children.Add(save);
             save.Click+=delegate{
                 try{values.Save(root);DialogResult=true;}
-                catch(Exception ex){MessageBox.Show(this,LauncherLocale.Load(root,values.language).Error(ex,"settings"),T("title"),MessageBoxButton.OK,MessageBoxImage.Asterisk);}};
+                catch(Exception ex){MessageBox.Show(this,LauncherLocale.Load(root,values.language).Error(ex,"settings"),T("title"),MessageBoxButton.OK,MessageBoxImage.Error);}};
             Render();
         }
     }
