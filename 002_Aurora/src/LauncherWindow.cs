@@ -152,7 +152,6 @@ namespace Aurora
             // running.
             if (ready == null || busy) throw new InvalidOperationException("No verified release");
             LoadSharedDisplay();
-            try {
             string exe = Path.Combine(root, "TwelveSky2.exe");
             PatchFile checkedExe = ready.files.Single(x => x.path.Equals("TwelveSky2.exe", StringComparison.OrdinalIgnoreCase));
             // The executable is hashed again just before start so a file changed after
@@ -175,7 +174,6 @@ namespace Aurora
             string token = BitConverter.ToString(BitConverter.GetBytes(GetTickCount()).Select(b => (byte)(b ^ 0xA0)).ToArray()).Replace("-", "");
             Process.Start(new ProcessStartInfo(exe, "/0/0/" + mode + "/" + w + "/" + h + "/" + token) { WorkingDirectory = root, UseShellExecute = true });
             WindowState = WindowState.Minimized;
-            } catch { throw; }
         }
     }
 
@@ -322,7 +320,7 @@ namespace Aurora
             FrameworkElementFactory content = new FrameworkElementFactory(typeof(ContentPresenter)); content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center); content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
             content.SetBinding(ContentPresenter.MarginProperty, new System.Windows.Data.Binding("Padding") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
             surface.AppendChild(content); t.VisualTree = surface;
-            Trigger hover2 = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true }; hover2.Setters.Add(new Setter(Border.BackgroundProperty, Hex(hover), "surface")); t.Triggers.Add(hover2);
+            Trigger mouseOver = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true }; mouseOver.Setters.Add(new Setter(Border.BackgroundProperty, Hex(hover), "surface")); t.Triggers.Add(mouseOver);
             Trigger press = new Trigger { Property = Button.IsPressedProperty, Value = true }; press.Setters.Add(new Setter(UIElement.OpacityProperty, 0.8, "surface")); t.Triggers.Add(press);
             Trigger disabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false }; disabled.Setters.Add(new Setter(UIElement.OpacityProperty, 0.36)); t.Triggers.Add(disabled);
             b.Template = t;
@@ -501,7 +499,7 @@ namespace Aurora
             cancel = StyledButton("", "#00202527", "#403F4547", "#F1E9DC", 19); cancel.Padding = new Thickness(8, 0, 8, 0); cancel.Visibility = Visibility.Collapsed; Place(cancel, 1265, 744, 107, 35);
 
             resolution = new ComboBox { Width = 175, Height = 36, FontSize = 14, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0) };
-            foreach (string label in new[] { "1024 × 768", "1280 × 720", "1400 × 840", "1600 × 900", "1920 × 1080" }) resolution.Items.Add(label);
+            foreach (string label in GameSettings.Resolutions) resolution.Items.Add(label);
             // Default selection; LoadSharedDisplay replaces it with the saved setting.
             resolution.SelectedIndex = 2;
             windowed = new CheckBox { Content = "", IsChecked = true, Foreground = Hex("#D3DFDC"), VerticalAlignment = VerticalAlignment.Center, FontSize = 14 };
