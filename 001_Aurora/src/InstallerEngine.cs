@@ -12,7 +12,7 @@ namespace Aurora {
 public sealed class InstallResult { public string root; public long version; public int files; public bool desktopShortcut; public string launcherSha256; }
 public sealed class InstallerEngine {
 public const string Feed = "http://203.0.113.10:8080/";
-public const string LauncherHash = "b5162dd9d0c412ae9bde5f399652fcba13b5347966c83a94c8f945fbb12374e8";
+public const string LauncherHash = "f24519bf530db1118a72dc14da00e59804c98f4ff608e0d9153b548788435c11";
 string root, feed, key; byte[] launcher; Action<Progress> report;
 public InstallerEngine(string root, string feed, string key, byte[] launcher, Action<Progress> report) { this.root = ValidateRoot(root); this.feed = feed; this.key = key; this.launcher = launcher; this.report = report; }
 /// <summary>

@@ -357,8 +357,7 @@ namespace Aurora {
         if (p.text == "download-phase") timer.Restart();
         status.Text = T(phase);
         bar.IsIndeterminate = false;
-        var value = p.total > 0 ? 100.0 * p.done / p.total : 0;
-        bar.Value = value;
+        bar.Value = p.total > 0 ? 100.0 * p.done / p.total : 0;
         // The label is capped at 100% in case done overshoots total; with no total both bar and
         // label show zero.
         percent.Text = (p.total > 0 ? Math.Min(100.0, 100.0 * p.done / p.total) : 0).ToString("N0") + "%";

@@ -115,7 +115,7 @@ namespace Aurora
             // A 404 or 405 for the notice falls back to the full signed manifest. Any other
             // failure propagates.
             try { body = Fetch("freshness.json", 4096, token); sig = Fetch("freshness.sig", 2048, token); }
-            catch (WebException ex) { var response = ex.Response as HttpWebResponse; if (response == null || (response.StatusCode != HttpStatusCode.NotFound && response.StatusCode != HttpStatusCode.MethodNotAllowed)) throw; if (response != null) response.Close(); return ReadRemoteManifest(token); }
+            catch (WebException ex) { var response = ex.Response as HttpWebResponse; if (response == null || (response.StatusCode != HttpStatusCode.NotFound && response.StatusCode != HttpStatusCode.MethodNotAllowed)) throw; response.Close(); return ReadRemoteManifest(token); }
             using (var rsa = new RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString(key); if (!rsa.VerifyData(body, CryptoConfig.MapNameToOID("SHA256"), sig)) throw new InvalidDataException("ลายเซ็นแพตช์ไม่ถูกต้อง"); }
             var notice = Json.Read<ReleaseNotice>(Encoding.UTF8.GetString(body));
             if (notice == null || notice.format != 1 || notice.version < 1 || notice.manifestSha256 == null || !Regex.IsMatch(notice.manifestSha256, "^[a-f0-9]{64}$")) throw new InvalidDataException("Invalid release notice");
